@@ -46,7 +46,7 @@ namespace PELSATOR {
             configType = cfgType;
             instType = IType;
             logger.Info("InstallMCService");
-            if (instType == Config.InstallationType.Install) installMCService();
+            if (instType == Config.InstallationType.Install) Success = installMCService();
             if (instType == Config.InstallationType.Uninstall) uninstallService();
         }
 

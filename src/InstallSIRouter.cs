@@ -253,7 +253,7 @@ namespace PELSATOR
 
             if (!sinstalled)
             {
-
+                installResult = true;
                 if (sc == null)
                 {
                     // The controller is created before stopping so that later start and stop calls
