@@ -60,7 +60,7 @@ namespace PELSATOR
                                         if (bc[i].Protocol == "https")
                                         {
                                             string binding = bc[i].BindingInformation;
-                                            string desiredBinding = "80434";
+                                            string desiredBinding = "8434";
                                             string[] bindingInformation = binding.Split(':');
                                             if (bindingInformation[1] != desiredBinding)
                                                 bc[i].BindingInformation = String.Format("{0}:{1}:{2}", bindingInformation[0], desiredBinding, bindingInformation[2]);
@@ -112,7 +112,7 @@ namespace PELSATOR
                                             string binding = bc[i].BindingInformation;
                                             int x = 0;
                                             string[] bindingInformation = binding.Split(':');
-                                            if (bindingInformation[1] == "434" || bindingInformation[1] == "80434")
+                                            if (bindingInformation[1] == "434" || bindingInformation[1] == "8434")
                                             {
                                                 int.TryParse(bindingInformation[1], out x);
                                                 x++;

@@ -35,7 +35,7 @@ namespace PELSATOR.Tests
 
             Assert.True(new SetupWebSite(App, true, Logger).Success);
 
-            Assert.Equal(new[] { "http/*:8080:", "https/*:80434:" }, bindings("Default Web Site"));
+            Assert.Equal(new[] { "http/*:8080:", "https/*:8434:" }, bindings("Default Web Site"));
             Assert.Equal(new[] { "http/*:80:", "https/*:434:" }, bindings("MyCourts"));
             Assert.Equal(new[] { "http/*:81:shop.example", "https/*:435:", "http/*:9000:" }, bindings("Shop"));
         }
