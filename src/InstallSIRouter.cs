@@ -54,15 +54,15 @@ namespace PELSATOR
             dataDir = DataFolder;
             configType = cfgType;
             installType = InstallType;
-            // On a server install, Success is overwritten by installService, so it reflects only
-            // the service, ACL and firewall steps, not whether the .sic files were written.
+            // On a server install, Success also needs the service, ACL and firewall steps of
+            // installService to succeed.
             if (installType == Config.InstallationType.Install)
             {
                 //install
                 Success = createSIConfigFiles();
                 //install SIRouter
                 if (cfgType == Config.ConfigTypes.Server)
-                    Success = installService();
+                    Success = installService() && Success;
 
             }
 
@@ -203,9 +203,8 @@ namespace PELSATOR
         /// <returns></returns>
         private bool createSIConfigFiles()
         {
-            // createSIConfigFile catches its own errors and its result is not checked here, so
-            // this returns true even if some files failed. Only an exception from the loop itself
-            // returns false.
+            // createSIConfigFile catches its own errors, so every file is tried; this returns false
+            // if any of them failed, or on an exception from the loop itself.
             bool cfgOk = true;
             try
             {
@@ -225,7 +224,7 @@ namespace PELSATOR
 
                 foreach (string siCfgFile in siCfgFiles)
                 {
-                    createSIConfigFile(siCfgFile);
+                    if (!createSIConfigFile(siCfgFile)) cfgOk = false;
                 }
                
             }
@@ -322,12 +321,12 @@ namespace PELSATOR
 
 
             
-            // Each assignment replaces the previous one, so the returned value reflects only the
-            // firewall step. ACL failures show up only in the log.
-            success = GrantACL();
+            // The ACL and firewall steps run whatever happened above, and the returned value is
+            // true only if the install and both of them succeeded.
+            success = GrantACL() && success;
 
             //create firewall ACLs
-            success = createFirewallRules();
+            success = createFirewallRules() && success;
 
             // Start is tried whatever happened above. It only acts if the service exists and is
             // stopped.

@@ -49,6 +49,16 @@ namespace PELSATOR.Tests
         }
 
         [Fact]
+        public void ServerInstallFailsWhenTheRouterCannotBeRegistered()
+        {
+            File.Delete(Path.Combine(App, "SmartInspectRouter.exe"));
+
+            Assert.False(run(Config.ConfigTypes.Server, Config.InstallationType.Install).Success);
+
+            Assert.Null(Service("SmartInspectRouter"));
+        }
+
+        [Fact]
         public void ServerUninstallRemovesTheRouterItsRuleAndItsSettings()
         {
             run(Config.ConfigTypes.Server, Config.InstallationType.Install);
