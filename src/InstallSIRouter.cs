@@ -294,16 +294,20 @@ namespace PELSATOR
                     procStartInfo.CreateNoWindow = true;
                     procStartInfo.Verb = "runas";
 
-                    Process p = Process.Start(procStartInfo);
+                    using (Process p = Process.Start(procStartInfo))
+                    {
+                        // Standard output is drained so a child that writes much is not blocked.
+                        p.BeginOutputReadLine();
 
-                    // The wait is limited to 10 seconds, and the exit code is not examined.
-                    // Success here means only that the process started.
-                    p.WaitForExit(waitTime);
-                    success = true;
-                    // ReadToEnd blocks until the child closes its error stream, which can last
-                    // beyond the 10-second wait.
-                    string spres = p.StandardError.ReadToEnd();
-                    if (!string.IsNullOrEmpty(spres)) logger.Error(string.Format("StandardError message = {0}", spres));
+                        // The wait is limited to 10 seconds, and the exit code is not examined.
+                        // Success here means only that the process started.
+                        p.WaitForExit(waitTime);
+                        success = true;
+                        // ReadToEnd blocks until the child closes its error stream, which can last
+                        // beyond the 10-second wait.
+                        string spres = p.StandardError.ReadToEnd();
+                        if (!string.IsNullOrEmpty(spres)) logger.Error(string.Format("StandardError message = {0}", spres));
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -386,13 +390,16 @@ namespace PELSATOR
 
                 procStartInfo.Verb = "runas";
 
-                Process p = Process.Start(procStartInfo);
-                p.WaitForExit(10000);
-                // True only means subinacl was launched. Its exit code is not checked, and text on
-                // its error stream is logged.
-                success = true;
-                string spres = p.StandardError.ReadToEnd();
-                if (!string.IsNullOrEmpty(spres)) logger.Error(string.Format("StandardError message = {0}", spres));
+                using (Process p = Process.Start(procStartInfo))
+                {
+                    p.BeginOutputReadLine();
+                    p.WaitForExit(10000);
+                    // True only means subinacl was launched. Its exit code is not checked, and text on
+                    // its error stream is logged.
+                    success = true;
+                    string spres = p.StandardError.ReadToEnd();
+                    if (!string.IsNullOrEmpty(spres)) logger.Error(string.Format("StandardError message = {0}", spres));
+                }
             }
             catch (Exception ex)
             {
@@ -510,7 +517,7 @@ namespace PELSATOR
 
         /// <summary>
         /// Runs netsh with the given arguments, waiting at most 10 seconds. A process still running
-        /// and not responding after that is killed.
+        /// after that is killed.
         /// </summary>
         private bool createFirewallRule(string arguments)
         {
@@ -531,21 +538,21 @@ namespace PELSATOR
                 procStartInfo.CreateNoWindow = true;
                 procStartInfo.Verb = "runas";
 
-                Process p = Process.Start(procStartInfo);
-                p.WaitForExit(10000);
-                if (!p.HasExited)
+                using (Process p = Process.Start(procStartInfo))
                 {
-                    if (!p.Responding)
+                    p.BeginOutputReadLine();
+                    p.WaitForExit(10000);
+                    if (!p.HasExited)
                     {
                         logger.Error("WARNING: Unable to write firewall rule.");
                         p.Kill();
                     }
+                    // Set even after a kill or a netsh error, so true means only that the process was
+                    // launched. Errors reach the log through the error stream.
+                    success = true;
+                    string spres = p.StandardError.ReadToEnd();
+                    if (!string.IsNullOrEmpty(spres)) logger.Error(string.Format("StandardError message = {0}", spres));
                 }
-                // Set even after a kill or a netsh error, so true means only that the process was
-                // launched. Errors reach the log through the error stream.
-                success = true;
-                string spres = p.StandardError.ReadToEnd();
-                if (!string.IsNullOrEmpty(spres)) logger.Error(string.Format("StandardError message = {0}", spres));
             }
             catch (Exception ex)
             {
@@ -591,13 +598,15 @@ namespace PELSATOR
                     procStartInfo.CreateNoWindow = true;
                     procStartInfo.Verb = "runas";
 
-                    Process p = Process.Start(procStartInfo);
-                    
-                    p.WaitForExit(waitTime);
-                    unSuccess = true;
-                    success = true;
-                    string spres = p.StandardError.ReadToEnd();
-                    if (!string.IsNullOrEmpty(spres)) logger.Error(string.Format("StandardError message = {0}", spres));
+                    using (Process p = Process.Start(procStartInfo))
+                    {
+                        p.BeginOutputReadLine();
+                        p.WaitForExit(waitTime);
+                        unSuccess = true;
+                        success = true;
+                        string spres = p.StandardError.ReadToEnd();
+                        if (!string.IsNullOrEmpty(spres)) logger.Error(string.Format("StandardError message = {0}", spres));
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -805,13 +814,14 @@ namespace PELSATOR
         }
 
         /// <summary>
-        /// Holds no unmanaged resources. The service controller kept in sc is not released here.
+        /// Holds no unmanaged resources. The service controller kept in sc is released here.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
 
             if (disposing)
             {
+                if (sc != null) sc.Dispose();
             }
 
         }

@@ -85,6 +85,13 @@ namespace System.ServiceProcess
             File.WriteAllText(file, to.ToString());
         }
 
+        /// <summary>
+        /// Holds nothing open: the service's file is read and written at each call.
+        /// </summary>
+        public void Dispose()
+        {
+        }
+
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
             DateTime end = DateTime.UtcNow + timeout;
