@@ -656,13 +656,13 @@ namespace PELSATOR
                     if (use2ksp)
                     {
 
-                        siarguments = string.Format("firewall delete allowedprogram '{0}' 'SmartInspectRouter' ENABLE", fwapp);
+                        siarguments = string.Format("firewall delete allowedprogram \"{0}\"", fwapp);
                         createFirewallRule(siarguments);
 
                     }
                     else
                     {
-                        siarguments = string.Format("advfirewall firewall delete rule name='SmartInspectRouter' dir=out action=allow program='{0}' service = 'SmartInspectRouter' enable=yes", fwapp);
+                        siarguments = string.Format("advfirewall firewall delete rule name='SmartInspectRouter' program=\"{0}\"", fwapp);
                         createFirewallRule(siarguments);
 
                     }
@@ -711,18 +711,18 @@ namespace PELSATOR
                 string siarguments ="";
                 if (use2ksp)
                 {
-                    siarguments = string.Format("firewall delete allowedprogram '{0}'", fwapp);
+                    siarguments = string.Format("firewall delete allowedprogram \"{0}\"", fwapp);
                     createFirewallRule(siarguments);
 
-                    siarguments = string.Format("firewall add allowedprogram '{0}' 'SmartInspectRouter' ENABLE", fwapp);
+                    siarguments = string.Format("firewall add allowedprogram \"{0}\" 'SmartInspectRouter' ENABLE", fwapp);
                     createFirewallRule(siarguments);
                 }
                 else
                 {
-                    siarguments = string.Format("advfirewall firewall delete rule name='SmartInspectRouter' program='{0}'", fwapp);
+                    siarguments = string.Format("advfirewall firewall delete rule name='SmartInspectRouter' program=\"{0}\"", fwapp);
                     createFirewallRule(siarguments);
 
-                    siarguments = string.Format("advfirewall firewall add rule name='SmartInspectRouter' dir=out action=allow program='{0}' service = 'SmartInspectRouter' enable=yes", fwapp);
+                    siarguments = string.Format("advfirewall firewall add rule name='SmartInspectRouter' dir=out action=allow program=\"{0}\" service=SmartInspectRouter enable=yes", fwapp);
                     createFirewallRule(siarguments);
                 }
                 // Set once both netsh calls return, whatever netsh reported. False comes only from
