@@ -163,7 +163,7 @@ namespace PELSATOR
                             break;
                         case "MCWCFService":
                             sw.WriteLine(string.Format("SessionDefaults.Color = 0x8080FF", cfgmcb));
-                            sw.WriteLine(string.Format("Session.Main.Color = 0x80FFFF", cfgmcb));
+                            sw.WriteLine(string.Format("Session.Main.Color = 0x8080FF", cfgmcb));
                             break;
                         case "MyCourts":
                             sw.WriteLine(string.Format("SessionDefaults.Color = 0xE4FD5B", cfgmcb));

@@ -19,7 +19,7 @@ namespace PELSATOR.Tests
 
             var colours = new[] {
                 new[] { "MCAdmin", "0x80FF80", "0x80FF80" }, new[] { "MCManager", "0xFFFF80", "0xFFFF80" },
-                new[] { "MCSupport", "0xFFFF80", "0xFFFF80" }, new[] { "MCWCFService", "0x8080FF", "0x80FFFF" },
+                new[] { "MCSupport", "0xFFFF80", "0xFFFF80" }, new[] { "MCWCFService", "0x8080FF", "0x8080FF" },
                 new[] { "MyCourts", "0xE4FD5B", "0xE4FD5B" }, new[] { "MyCourtsMaintenance", "0xFFFF80", "0xFFFF80" },
                 new[] { "MyCourtsReports", "0xE4FD5B", "0xE4FD5B" } };
             foreach (string[] app in colours)
