@@ -246,8 +246,7 @@ namespace PELSATOR
             bool success = false;
             bool installResult = false;
             logger.Info("Install {0}", serviceName);
-            // Any service whose name contains "SmartInspectRouter" counts as installed, because
-            // the check uses a substring match.
+            // Only a service named "SmartInspectRouter" counts as installed.
             bool sinstalled = checkIfServiceIsInstalled(serviceName);
 
             if (!sinstalled)
@@ -350,8 +349,8 @@ namespace PELSATOR
             ServiceController[] servicesList = ServiceController.GetServices();
             for (int i = 0; i < servicesList.Length; i++)
             {
-                // This is a substring test, so for example "SmartInspectRouterX" would also match.
-                if (servicesList[i].ServiceName.Contains(ServiceName))
+                // Service names are compared whole and, as Windows does, ignoring case.
+                if (string.Equals(servicesList[i].ServiceName, ServiceName, StringComparison.OrdinalIgnoreCase))
                 {
                     serviceInstalled = true;
                 }
