@@ -775,6 +775,7 @@ namespace PELSATOR
                         // file(filename="C:\App\%appname%_%hostname%.sil", append="true").
                         string elemValue = string.Format("file(filename=\"{0}\", append=\"true\")",filename);
                         element.SetValue(elemValue);
+                        theXML.Save(siConfigFile);
                     }
                
                     success = true;
