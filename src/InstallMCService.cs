@@ -245,6 +245,7 @@ namespace PELSATOR {
                     ConfigurationManager.RefreshSection(config.AppSettings.SectionInformation.Name);
                 }
                 catch (ConfigurationErrorsException ex) {
+                    processSuccess = false;
                     logger.Error(ex, "Unable to update {0} config file.", serviceName);
                 }
                 catch (Exception ex) {
@@ -422,11 +423,13 @@ namespace PELSATOR {
                     serviceInstaller.Context = Context;
                     serviceInstaller.ServiceName = serviceName;
                     serviceInstaller.Uninstall(null);
+                    processSuccess = true;
                 }
                 catch (Exception ex) {
                     logger.Error(ex, "Unable to remove service from registry.");
                 }
             }
+            Success = processSuccess;
         }
         #endregion
 

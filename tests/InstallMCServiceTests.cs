@@ -60,7 +60,7 @@ namespace PELSATOR.Tests
         {
             run(Config.ConfigTypes.Server, Config.InstallationType.Install);
 
-            run(Config.ConfigTypes.Server, Config.InstallationType.Uninstall);
+            Assert.True(run(Config.ConfigTypes.Server, Config.InstallationType.Uninstall).Success);
 
             Assert.Null(Service("MCService"));
             Assert.Contains("MCService.exe -u", ToolCalls());
@@ -72,7 +72,7 @@ namespace PELSATOR.Tests
             run(Config.ConfigTypes.Server, Config.InstallationType.Install);
             File.Delete(Path.Combine(App, "MCService.exe"));
 
-            run(Config.ConfigTypes.Server, Config.InstallationType.Uninstall);
+            Assert.True(run(Config.ConfigTypes.Server, Config.InstallationType.Uninstall).Success);
 
             Assert.Null(Service("MCService"));
             Assert.DoesNotContain("MCService.exe -u", ToolCalls());
