@@ -93,6 +93,8 @@ namespace PELSATOR {
                     // here, so the child process inherits this process's rights.
                     processInfo.Verb = "runas";
                     process = Process.Start(processInfo);
+                    // Standard output is drained so a child that writes much is not blocked.
+                    process.BeginOutputReadLine();
                     // A 10000 ms timeout gives the executable up to 10 seconds. Success is
                     // recorded even if it is still running or returned an error code; only
                     // exceptions count as failure.
@@ -100,13 +102,16 @@ namespace PELSATOR {
 
                     //read error messages
                     string errors = process.StandardError.ReadToEnd();
-                    if (!String.IsNullOrEmpty(errors)) logger.Error("StandardError message", errors);
+                    if (!String.IsNullOrEmpty(errors)) logger.Error("StandardError message = {0}", errors);
 
                     processSuccess = true;
                 }
                 catch (Exception ex) {
                     processSuccess = false;
                     logger.Error(ex, "Unable to install MCService.");
+                }
+                finally {
+                    if (process != null) process.Close();
                 }
             }
 
@@ -125,21 +130,20 @@ namespace PELSATOR {
                     processInfo.RedirectStandardError = true;
                     processInfo.CreateNoWindow = true;
                     processInfo.Verb = "runas";
-                    Process process = Process.Start(processInfo);
-                    process.WaitForExit(10000);
-                    // A process still running after 10 seconds is killed only if it is also
-                    // reported as not responding.
-                    if (!process.HasExited) {
-                        if (!process.Responding) {
+                    using (Process process = Process.Start(processInfo)) {
+                        process.BeginOutputReadLine();
+                        process.WaitForExit(10000);
+                        // A process still running after 10 seconds is killed.
+                        if (!process.HasExited) {
                             logger.Warn("WARNING: Unable to grant users permissions.");
                             process.Kill();
                         }
-                    }
-                    processSuccess = true;
+                        processSuccess = true;
 
-                    //read error messages
-                    string errors = process.StandardError.ReadToEnd();
-                    if (!String.IsNullOrEmpty(errors)) logger.Error("StandardError message", errors);
+                        //read error messages
+                        string errors = process.StandardError.ReadToEnd();
+                        if (!String.IsNullOrEmpty(errors)) logger.Error("StandardError message = {0}", errors);
+                    }
                 }
                 catch (Exception ex) {
                     processSuccess = false;
@@ -163,19 +167,19 @@ namespace PELSATOR {
                     processInfo.RedirectStandardError = true;
                     processInfo.CreateNoWindow = true;
                     processInfo.Verb = "runas";
-                    Process process = Process.Start(processInfo);
-                    process.WaitForExit(10000);
-                    if (!process.HasExited) {
-                        if (!process.Responding) {
+                    using (Process process = Process.Start(processInfo)) {
+                        process.BeginOutputReadLine();
+                        process.WaitForExit(10000);
+                        if (!process.HasExited) {
                             logger.Warn("WARNING: Unable to set service failure actions.");
                             process.Kill();
                         }
-                    }
-                    processSuccess = true;
+                        processSuccess = true;
 
-                    //read error messages
-                    string errors = process.StandardError.ReadToEnd();
-                    if (!String.IsNullOrEmpty(errors)) logger.Error("StandardError message", errors);
+                        //read error messages
+                        string errors = process.StandardError.ReadToEnd();
+                        if (!String.IsNullOrEmpty(errors)) logger.Error("StandardError message = {0}", errors);
+                    }
                 }
                 catch (Exception ex) {
                     processSuccess = false;
@@ -279,7 +283,7 @@ namespace PELSATOR {
         /// </summary>
         private Boolean createFirewallRule(string arguments) {
             Boolean processSuccess = false;
-            logger.Info("Creating Firewall rule", arguments);
+            logger.Info("Creating Firewall rule [{0}]", arguments);
             try {
                 Directory.SetCurrentDirectory(appDirectory);
                 ProcessStartInfo processInfo = new ProcessStartInfo();
@@ -290,19 +294,19 @@ namespace PELSATOR {
                 processInfo.RedirectStandardError = true;
                 processInfo.CreateNoWindow = true;
                 processInfo.Verb = "runas";
-                Process process = Process.Start(processInfo);
-                process.WaitForExit(10000);
-                if (!process.HasExited) {
-                    if (!process.Responding) {
+                using (Process process = Process.Start(processInfo)) {
+                    process.BeginOutputReadLine();
+                    process.WaitForExit(10000);
+                    if (!process.HasExited) {
                         logger.Error("WARNING: Unable to write firewall rule.");
                         process.Kill();
                     }
-                }
-                processSuccess = true;
+                    processSuccess = true;
 
-                //read error messages
-                string errors = process.StandardError.ReadToEnd();
-                if (!String.IsNullOrEmpty(errors)) logger.Error("StandardError message", errors);
+                    //read error messages
+                    string errors = process.StandardError.ReadToEnd();
+                    if (!String.IsNullOrEmpty(errors)) logger.Error("StandardError message = {0}", errors);
+                }
             }
             catch (Exception ex) {
                 logger.Error(ex, "Unable to write firewall rule.");
@@ -397,11 +401,12 @@ namespace PELSATOR {
                     processInfo.CreateNoWindow = true;
                     processInfo.Verb = "runas";
                     process = Process.Start(processInfo);
+                    process.BeginOutputReadLine();
                     process.WaitForExit(timeout);
 
                     //read error messages
                     string errors = process.StandardError.ReadToEnd();
-                    if (!String.IsNullOrEmpty(errors)) logger.Error("StandardError message", errors);
+                    if (!String.IsNullOrEmpty(errors)) logger.Error("StandardError message = {0}", errors);
 
                     processSuccess = true;
                 }
@@ -519,11 +524,11 @@ namespace PELSATOR {
         }
 
         /// <summary>
-        /// Holds no resources of its own to release, so both the disposing and finalizer paths do
-        /// nothing.
+        /// Releases the service controller when disposing; the finalizer path does nothing.
         /// </summary>
         protected virtual void Dispose(bool disposing) {
             if (disposing) {
+                if (sc != null) sc.Dispose();
             }
         }
 

@@ -34,6 +34,16 @@ namespace PELSATOR.Tests
         }
 
         [Fact]
+        public void InstallLetsAToolThatWritesMuchFinish()
+        {
+            Noisy("subinacl.exe");
+
+            Assert.True(run(Config.ConfigTypes.Server, Config.InstallationType.Install).Success);
+
+            Assert.Contains("subinacl.exe /SERVICE MCService /GRANT=USERS=TOP", ToolCalls());
+        }
+
+        [Fact]
         public void InstallOnARegisteredServiceSkipsTheLaterSteps()
         {
             run(Config.ConfigTypes.Client, Config.InstallationType.Install);

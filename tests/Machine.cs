@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.ServiceProcess;
@@ -23,10 +24,12 @@ namespace PELSATOR.Tests
         public string Services { get { return Path.Combine(Root, "services"); } }
         public string ToolsLog { get { return Path.Combine(Root, "tools.log"); } }
         public string Windir { get { return Path.Combine(Root, "windows"); } }
+        private readonly string tools;
+        private readonly string path;
 
         public Machine()
         {
-            string tools = Path.Combine(repository(AppDomain.CurrentDomain.BaseDirectory), "stubs", "tools");
+            tools = Path.Combine(repository(AppDomain.CurrentDomain.BaseDirectory), "stubs", "tools");
             Directory.CreateDirectory(App);
             Directory.CreateDirectory(Data);
             foreach (string exe in new[] { "MCService.exe", "SmartInspectRouter.exe" })
@@ -34,9 +37,25 @@ namespace PELSATOR.Tests
             Environment.SetEnvironmentVariable("SERVICES_DIR", Services);
             Environment.SetEnvironmentVariable("TOOLS_LOG", ToolsLog);
             Environment.SetEnvironmentVariable("windir", Windir);
-            string path = Environment.GetEnvironmentVariable("PATH");
+            path = Environment.GetEnvironmentVariable("PATH");
             if (!path.Split(Path.PathSeparator).Contains(tools))
-                Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + path);
+                path = tools + Path.PathSeparator + path;
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+
+        /// <summary>
+        /// Puts first on PATH a tool of that name that writes many lines to its output, more than a
+        /// pipe holds, before the stand-in does the tool's work.
+        /// </summary>
+        public void Noisy(string tool)
+        {
+            string folder = Path.Combine(Root, "noisy");
+            Directory.CreateDirectory(folder);
+            string script = Path.Combine(folder, tool);
+            File.WriteAllText(script, "#!/bin/sh\ni=0\nwhile [ $i -lt 20000 ]; do echo \"line $i\"; i=$((i+1)); done\nexec \"" + Path.Combine(tools, tool) + "\" \"$@\"\n");
+            using (Process chmod = Process.Start("chmod", "+x " + script))
+                chmod.WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + path);
         }
 
         private static string repository(string folder)
@@ -57,6 +76,7 @@ namespace PELSATOR.Tests
         public void Dispose()
         {
             Directory.SetCurrentDirectory(Path.GetTempPath());
+            Environment.SetEnvironmentVariable("PATH", path);
             Directory.Delete(Root, true);
         }
     }
