@@ -200,16 +200,20 @@ namespace PELSATOR {
 
                 string arguments = "";
                 if (XP) {
-                    arguments = string.Format(@"firewall delete allowedprogram '{0}'", appName);
+                    arguments = string.Format(@"firewall delete allowedprogram ""{0}""", appName);
                     createFirewallRule(arguments);
-                    arguments = string.Format(@"firewall add allowedprogram '{0}' 'MCService' ENABLE", appName);
+                    arguments = string.Format(@"firewall add allowedprogram ""{0}"" 'MCService' ENABLE", appName);
                     createFirewallRule(arguments);
                 }
                 else {
-                    // Any old program-based rule is deleted first so repeated installs do not pile
-                    // up duplicates. Failures of the individual netsh calls do not change
-                    // processSuccess.
-                    arguments = string.Format("advfirewall firewall delete rule name='MCService' program='{0}'", appName);
+                    // Any old program-based rule and the In and Out rules are deleted first so
+                    // repeated installs do not pile up duplicates. Failures of the individual netsh
+                    // calls do not change processSuccess.
+                    arguments = string.Format("advfirewall firewall delete rule name=\"MCService\" program=\"{0}\"", appName);
+                    createFirewallRule(arguments);
+                    arguments = "advfirewall firewall delete rule name=\"MCService Out\"";
+                    createFirewallRule(arguments);
+                    arguments = "advfirewall firewall delete rule name=\"MCService In\"";
                     createFirewallRule(arguments);
                     arguments = String.Format("advfirewall firewall add rule name=\"MCService Out\" dir=out action=allow service=MCService");
                     createFirewallRule(arguments);
