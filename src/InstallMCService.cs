@@ -269,9 +269,8 @@ namespace PELSATOR {
             ServiceController[] scServices;
             scServices = ServiceController.GetServices();
             for (int i = 0; i < scServices.Length; i++) {
-                // This is a substring match, so any installed service whose name contains
-                // "MCService" counts as this one.
-                if (scServices[i].ServiceName.Contains(serviceName)) {
+                // Service names are compared whole and, as Windows does, ignoring case.
+                if (String.Equals(scServices[i].ServiceName, serviceName, StringComparison.OrdinalIgnoreCase)) {
                     mcServiceInstalled = true;
 
                 }
