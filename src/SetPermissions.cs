@@ -90,20 +90,20 @@ namespace PELSATOR
 
         private void setPermissions(string dir)
         {
-            //just add full control for everyone !!
+            //Users may change the folders' files, everyone may read and run them
             logger.Info(String.Format("Set Permissions [{0}]", dir));
             try
             {
                 SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 NTAccount everyone = (NTAccount)sid.Translate(typeof(NTAccount));
-                //grant "Everyone" to have the FullControl
+                //grant "Everyone" read and execute, "Users" modify
                 SecurityIdentifier sid1 = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
                 NTAccount BUILTIN_Users = sid1.Translate(typeof(NTAccount)) as NTAccount;
                 DirectoryInfo d = new DirectoryInfo(dir);
                 DirectorySecurity dSecurity = d.GetAccessControl();
-                dSecurity.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.FullControl
+                dSecurity.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.ReadAndExecute
                     , InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
-                dSecurity.AddAccessRule(new FileSystemAccessRule(BUILTIN_Users, FileSystemRights.FullControl
+                dSecurity.AddAccessRule(new FileSystemAccessRule(BUILTIN_Users, FileSystemRights.Modify
                     , InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
                 d.SetAccessControl(dSecurity);
                 logger.Info(String.Format("Set directory access rights successfully [{0}]", dir));
@@ -179,17 +179,17 @@ namespace PELSATOR
 
                     using (RegistryKey rs = Registry.LocalMachine.OpenSubKey(rk, RegistryKeyPermissionCheck.ReadWriteSubTree))
                     {
-                        //grant "everyone" to have fullcontrol
+                        //grant "everyone" read, "Users" read, write and delete
                         RegistrySecurity rsecurity = rs.GetAccessControl();
                         RegistryAccessRule rule = new RegistryAccessRule(everyone.ToString(),
-                                                                            RegistryRights.FullControl,
+                                                                            RegistryRights.ReadKey,
                                                                             InheritanceFlags.ContainerInherit |
                                                                             InheritanceFlags.ObjectInherit,
                                                                             PropagationFlags.None,
                                                                             AccessControlType.Allow);
                         rsecurity.AddAccessRule(rule);
                         RegistryAccessRule rule1 = new RegistryAccessRule(Builtin_users.ToString(),
-                                                                            RegistryRights.FullControl,
+                                                                            RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.Delete,
                                                                             InheritanceFlags.ContainerInherit |
                                                                             InheritanceFlags.ObjectInherit,
                                                                             PropagationFlags.None,
