@@ -49,7 +49,7 @@ namespace PELSATOR
             while (ok)
             {
                 ok = setFolderPermissions();
-                ok = createFirwallRules();
+                ok = createFirwallRules() && ok;
                 break;
             }
             Success = ok;
@@ -65,13 +65,13 @@ namespace PELSATOR
                 {
                     logger.Info(String.Format("Try set permissions for [{0}]", d));
                     string dir = "";
-                    if(!Directory.Exists(d))
-                        Directory.CreateDirectory(d);
-                    DirectoryInfo info = new DirectoryInfo(d);
-                    dir = info.FullName;
-
                     try
                     {
+                        if(!Directory.Exists(d))
+                            Directory.CreateDirectory(d);
+                        DirectoryInfo info = new DirectoryInfo(d);
+                        dir = info.FullName;
+
                         if (!Directory.Exists(dir))
                             Directory.CreateDirectory(dir);
 
@@ -112,6 +112,7 @@ namespace PELSATOR
             {
                 Success = false;
                 logger.Error(x, String.Format("Failed to set directory access rights [{0}] : ", dir));
+                throw;
             }
         }
 
@@ -169,7 +170,7 @@ namespace PELSATOR
                     using (var key = Registry.LocalMachine.OpenSubKey(rk, true))
                     {
                         if (key == null)
-                            Registry.LocalMachine.CreateSubKey(rk);
+                            Registry.LocalMachine.CreateSubKey(rk).Close();
                     }
 
                     SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
@@ -225,7 +226,7 @@ namespace PELSATOR
             manageFirewallRule(cmd);
             logger.Info(String.Format("Create new rule '{0}'", ruleName));
             cmd = String.Format("advfirewall firewall add rule name=\"{0}\" dir=out action=allow service=MCService", ruleName);
-            manageFirewallRule(cmd);
+            ok = manageFirewallRule(cmd) && ok;
 
             ruleName = "MCService In";
             logger.Info(String.Format("Delete rule '{0}'", ruleName));
@@ -233,7 +234,7 @@ namespace PELSATOR
             manageFirewallRule(cmd);
             logger.Info(String.Format("Create new rule '{0}'", ruleName));
             cmd = String.Format("advfirewall firewall add rule name=\"{0}\" dir=in action=allow service=MCService", ruleName);
-            manageFirewallRule(cmd);
+            ok = manageFirewallRule(cmd) && ok;
 
             //setup tcp ports
             ruleName = "MC TCP Inbound";
@@ -242,7 +243,7 @@ namespace PELSATOR
             manageFirewallRule(cmd);
             logger.Info(String.Format("Create new rule '{0}'", ruleName));
             cmd = String.Format("advfirewall firewall add rule name=\"{0}\" dir=in action=allow localport=38018,38024,38721  protocol=TCP", ruleName);
-            manageFirewallRule(cmd);
+            ok = manageFirewallRule(cmd) && ok;
 
             ruleName = "MC TCP Outbound";
             logger.Info(String.Format("Delete rule '{0}'", ruleName));
@@ -251,7 +252,7 @@ namespace PELSATOR
 
             logger.Info(String.Format("Create new rule '{0}'", ruleName));
             cmd = String.Format("advfirewall firewall add rule name=\"{0}\" dir=out action=allow localport=38018,38024,38721  protocol=TCP", ruleName);
-            manageFirewallRule(cmd);
+            ok = manageFirewallRule(cmd) && ok;
 
             return ok;
         }
