@@ -101,7 +101,6 @@ namespace PELSATOR
             // The file name without extension doubles as the AppName. For example, "MCSupport"
             // produces MCSupport.sic containing "AppName = MCSupport" and logs to
             // $logPath$\MCSupport.sil.
-            string cfgmcb = fileNameNoExt;
 
                 
 
@@ -115,7 +114,7 @@ namespace PELSATOR
                 string cfgFile = Path.Combine(appDirectory, string.Format("{0}.sic", fileNameNoExt));
                 using (StreamWriter sw = new StreamWriter(cfgFile, false))
                 {
-                    sw.WriteLine(string.Format("AppName = {0}",cfgmcb));
+                    sw.WriteLine(string.Format("AppName = {0}",fileNameNoExt));
                     
                     //Normal MyCourts Files
 
@@ -146,36 +145,36 @@ namespace PELSATOR
 
                     switch (fileNameNoExt)
                     {
-                        case "MCAdmin": sw.WriteLine(string.Format("SessionDefaults.Color = 0x80FF80", cfgmcb));
-                            sw.WriteLine(string.Format("Session.Main.Color = 0x80FF80", cfgmcb));
+                        case "MCAdmin": sw.WriteLine("SessionDefaults.Color = 0x80FF80");
+                            sw.WriteLine("Session.Main.Color = 0x80FF80");
                             break;
                         case "MCManager":
-                            sw.WriteLine(string.Format("SessionDefaults.Color = 0xFFFF80", cfgmcb));
-                            sw.WriteLine(string.Format("Session.Main.Color = 0xFFFF80", cfgmcb));
+                            sw.WriteLine("SessionDefaults.Color = 0xFFFF80");
+                            sw.WriteLine("Session.Main.Color = 0xFFFF80");
                             break;
                         case "MCMService":
-                            sw.WriteLine(string.Format("SessionDefaults.Color = 0xC0C0C0", cfgmcb));
-                            sw.WriteLine(string.Format("Session.Main.Color = 0xC0C0C0", cfgmcb));
+                            sw.WriteLine("SessionDefaults.Color = 0xC0C0C0");
+                            sw.WriteLine("Session.Main.Color = 0xC0C0C0");
                             break;
                         case "MCService":
-                            sw.WriteLine(string.Format("SessionDefaults.Color = 0x80FFFF", cfgmcb));
-                            sw.WriteLine(string.Format("Session.Main.Color = 0x80FFFF", cfgmcb));
+                            sw.WriteLine("SessionDefaults.Color = 0x80FFFF");
+                            sw.WriteLine("Session.Main.Color = 0x80FFFF");
                             break;
                         case "MCWCFService":
-                            sw.WriteLine(string.Format("SessionDefaults.Color = 0x8080FF", cfgmcb));
-                            sw.WriteLine(string.Format("Session.Main.Color = 0x8080FF", cfgmcb));
+                            sw.WriteLine("SessionDefaults.Color = 0x8080FF");
+                            sw.WriteLine("Session.Main.Color = 0x8080FF");
                             break;
                         case "MyCourts":
-                            sw.WriteLine(string.Format("SessionDefaults.Color = 0xE4FD5B", cfgmcb));
-                            sw.WriteLine(string.Format("Session.Main.Color = 0xE4FD5B", cfgmcb));
+                            sw.WriteLine("SessionDefaults.Color = 0xE4FD5B");
+                            sw.WriteLine("Session.Main.Color = 0xE4FD5B");
                             break;
                         case "MyCourtsReports":
-                            sw.WriteLine(string.Format("SessionDefaults.Color = 0xE4FD5B", cfgmcb));
-                            sw.WriteLine(string.Format("Session.Main.Color = 0xE4FD5B", cfgmcb));
+                            sw.WriteLine("SessionDefaults.Color = 0xE4FD5B");
+                            sw.WriteLine("Session.Main.Color = 0xE4FD5B");
                             break;
                         default:
-                            sw.WriteLine(string.Format("SessionDefaults.Color = 0xFFFF80", cfgmcb));
-                            sw.WriteLine(string.Format("Session.Main.Color = 0xFFFF80", cfgmcb));
+                            sw.WriteLine("SessionDefaults.Color = 0xFFFF80");
+                            sw.WriteLine("Session.Main.Color = 0xFFFF80");
                             break;
                        
                            
