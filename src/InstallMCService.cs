@@ -215,9 +215,9 @@ namespace PELSATOR {
                     createFirewallRule(arguments);
                     arguments = "advfirewall firewall delete rule name=\"MCService In\"";
                     createFirewallRule(arguments);
-                    arguments = String.Format("advfirewall firewall add rule name=\"MCService Out\" dir=out action=allow service=MCService");
+                    arguments = "advfirewall firewall add rule name=\"MCService Out\" dir=out action=allow service=MCService";
                     createFirewallRule(arguments);
-                    arguments = String.Format("advfirewall firewall add rule name=\"MCService In\" dir=in action=allow service=MCService");
+                    arguments = "advfirewall firewall add rule name=\"MCService In\" dir=in action=allow service=MCService";
                     createFirewallRule(arguments);
                 }
             }
@@ -462,13 +462,13 @@ namespace PELSATOR {
                         outfile.WriteLine(String.Format("Connections = file(append=true, filename=\"$logPath$\\{0}.sil\", reconnect=true, reconnect.interval=\"20\", async.enabled=true, async.clearondisconnect=true, rotate=weekly, maxsize=\"5MB\", maxparts=0)", serviceName));
                     }
                     if (configType == Config.ConfigTypes.Standalone) {
-                        outfile.WriteLine(String.Format("Connections = file(append=true, filename=\"$logPath$\\{0}.sil\", reconnect=true, reconnect.interval=\"20\", async.enabled=true, async.clearondisconnect=true, rotate=weekly, maxsize=\"5MB\", maxparts=0)", serviceName)); ;
+                        outfile.WriteLine(String.Format("Connections = file(append=true, filename=\"$logPath$\\{0}.sil\", reconnect=true, reconnect.interval=\"20\", async.enabled=true, async.clearondisconnect=true, rotate=weekly, maxsize=\"5MB\", maxparts=0)", serviceName));
                     }
                     outfile.WriteLine("DefaultLevel = Message");
                     outfile.WriteLine("Enabled = True");
                     outfile.WriteLine("Level = Debug");
-                    outfile.WriteLine(String.Format("SessionDefaults.Color = 0x80FFFF"));
-                    outfile.WriteLine(String.Format("Session.Main.Color = 0x80FFFF"));
+                    outfile.WriteLine("SessionDefaults.Color = 0x80FFFF");
+                    outfile.WriteLine("Session.Main.Color = 0x80FFFF");
                 }
             }
             catch (Exception ex) {
