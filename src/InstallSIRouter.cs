@@ -246,9 +246,9 @@ namespace PELSATOR
             bool installResult = false;
             logger.Info("Install {0}", serviceName);
             // Only a service named "SmartInspectRouter" counts as installed.
-            bool sinstalled = checkIfServiceIsInstalled(serviceName);
+            bool serviceInstalled = checkIfServiceIsInstalled(serviceName);
 
-            if (!sinstalled)
+            if (!serviceInstalled)
             {
                 installResult = true;
                 if (sc == null)
@@ -303,8 +303,8 @@ namespace PELSATOR
                         success = true;
                         // ReadToEnd blocks until the child closes its error stream, which can last
                         // beyond the 10-second wait.
-                        string spres = p.StandardError.ReadToEnd();
-                        if (!string.IsNullOrEmpty(spres)) logger.Error(string.Format("StandardError message = {0}", spres));
+                        string errors = p.StandardError.ReadToEnd();
+                        if (!string.IsNullOrEmpty(errors)) logger.Error(string.Format("StandardError message = {0}", errors));
                     }
                 }
                 catch (Exception ex)
@@ -395,8 +395,8 @@ namespace PELSATOR
                     // True only means subinacl was launched. Its exit code is not checked, and text on
                     // its error stream is logged.
                     success = true;
-                    string spres = p.StandardError.ReadToEnd();
-                    if (!string.IsNullOrEmpty(spres)) logger.Error(string.Format("StandardError message = {0}", spres));
+                    string errors = p.StandardError.ReadToEnd();
+                    if (!string.IsNullOrEmpty(errors)) logger.Error(string.Format("StandardError message = {0}", errors));
                 }
             }
             catch (Exception ex)
@@ -548,8 +548,8 @@ namespace PELSATOR
                     // Set even after a kill or a netsh error, so true means only that the process was
                     // launched. Errors reach the log through the error stream.
                     success = true;
-                    string spres = p.StandardError.ReadToEnd();
-                    if (!string.IsNullOrEmpty(spres)) logger.Error(string.Format("StandardError message = {0}", spres));
+                    string errors = p.StandardError.ReadToEnd();
+                    if (!string.IsNullOrEmpty(errors)) logger.Error(string.Format("StandardError message = {0}", errors));
                 }
             }
             catch (Exception ex)
@@ -574,7 +574,7 @@ namespace PELSATOR
             bool success = false;
             logger.Info("Un-Install SI Router");
             //first check that the service is installed.
-            bool sectl = checkIfServiceIsInstalled(serviceName);
+            bool serviceInstalled = checkIfServiceIsInstalled(serviceName);
 
             int waitTime = 10000; //10sec
             //don't try if the SmartInspect router is not there
@@ -602,8 +602,8 @@ namespace PELSATOR
                         p.WaitForExit(waitTime);
                         unSuccess = true;
                         success = true;
-                        string spres = p.StandardError.ReadToEnd();
-                        if (!string.IsNullOrEmpty(spres)) logger.Error(string.Format("StandardError message = {0}", spres));
+                        string errors = p.StandardError.ReadToEnd();
+                        if (!string.IsNullOrEmpty(errors)) logger.Error(string.Format("StandardError message = {0}", errors));
                     }
                 }
                 catch (Exception ex)
@@ -614,7 +614,7 @@ namespace PELSATOR
             }
 
             //Sometimes the execution above fails but the service is installed. Ensure it is removed from Services & registry databases
-            if (sectl && !unSuccess)
+            if (serviceInstalled && !unSuccess)
             {
                 try
                 {
